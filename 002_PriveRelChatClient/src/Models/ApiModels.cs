@@ -79,4 +79,34 @@ namespace PriveRel.ChatClient.Models
         public bool success { get; set; }
         public string message { get; set; }
     }
+
+    public sealed class VoiceRoomsResponse
+    {
+        public bool success { get; set; }
+        public List<VoiceRoomItem> rooms { get; set; }
+        public string message { get; set; }
+    }
+
+    public sealed class VoiceRoomActionResponse
+    {
+        public bool success { get; set; }
+        public string message { get; set; }
+        public VoiceRoomItem room { get; set; }
+        public string udpHost { get; set; }
+        public int udpPort { get; set; }
+    }
+
+    public sealed class VoiceRoomItem
+    {
+        public string linkedTextRoomId { get; set; }
+        public string name { get; set; }
+        public int voiceOnlineCount { get; set; }
+        public List<VoiceParticipantItem> voiceParticipants { get; set; }
+    }
+
+    public sealed class VoiceParticipantItem
+    {
+        public string characterName { get; set; }
+        public bool isSpeaking { get; set; }
+    }
 }
