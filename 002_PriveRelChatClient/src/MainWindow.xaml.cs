@@ -784,7 +784,7 @@ namespace PriveRel.ChatClient
                     object historyValue;
                     if (TryGetValueInsensitive(payload, "history", out historyValue))
                     {
-                        var history = historyValue as System.Collections.ArrayList;
+                        var history = historyValue as System.Collections.IEnumerable;
                         if (history != null)
                         {
                             foreach (var item in history.OfType<Dictionary<string, object>>())
@@ -803,7 +803,7 @@ namespace PriveRel.ChatClient
                     object onlineUsersValue;
                     if (TryGetValueInsensitive(payload, "onlineUsers", out onlineUsersValue))
                     {
-                        var onlineUsers = onlineUsersValue as System.Collections.ArrayList;
+                        var onlineUsers = onlineUsersValue as System.Collections.IEnumerable;
                         if (onlineUsers != null)
                         {
                             foreach (var user in onlineUsers.OfType<Dictionary<string, object>>())
