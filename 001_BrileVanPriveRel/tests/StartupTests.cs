@@ -1,16 +1,19 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using BrileVan.PriveRel.Services;
 using Xunit;
 
 namespace BrileVan.PriveRel.Tests;
 
 /// <summary>
-/// The start job: PriveRel.ini and the language file shipped beside the executable.
+/// The start job: PriveRel.ini and the language file in the launcher's build output.
 /// </summary>
 public class StartupTests
 {
-    private static readonly string BaseDirectory = AppContext.BaseDirectory;
+    private static readonly string BaseDirectory = Path.GetFullPath(typeof(StartupTests).Assembly
+        .GetCustomAttributes<AssemblyMetadataAttribute>().First(item => item.Key == "LauncherOutput").Value!);
 
     [Fact]
     public void ShippedSettingsLoadWithPathsResolvedAgainstTheBaseDirectory()
