@@ -8,9 +8,9 @@ namespace PriveRel.ChatClient.Models
     {
         public PaletteDesign palette { get; set; }
         public WindowDesign window { get; set; }
-        public InputsDesign inputs { get; set; }
+        public ControlColorsDesign inputs { get; set; }
         public ButtonsDesign buttons { get; set; }
-        public CloseButtonDesign close_button { get; set; }
+        public ControlColorsDesign close_button { get; set; }
         public ListsDesign lists { get; set; }
         public ChatDesign chat { get; set; }
         public VoiceDesign voice { get; set; }
@@ -41,7 +41,10 @@ namespace PriveRel.ChatClient.Models
         public double status_font_size { get; set; }
     }
 
-    public sealed class InputsDesign
+    /// <summary>
+    /// The "inputs" and "close_button" sections.
+    /// </summary>
+    public sealed class ControlColorsDesign
     {
         public string back_color { get; set; }
         public string border_color { get; set; }
@@ -56,13 +59,6 @@ namespace PriveRel.ChatClient.Models
         public string ghost_back_color { get; set; }
         public string ghost_border_color { get; set; }
         public string ghost_text_color { get; set; }
-    }
-
-    public sealed class CloseButtonDesign
-    {
-        public string back_color { get; set; }
-        public string border_color { get; set; }
-        public string text_color { get; set; }
     }
 
     public sealed class ListsDesign
