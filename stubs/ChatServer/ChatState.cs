@@ -58,7 +58,7 @@ public sealed class Connection(Session session, WebSocket socket)
                 await socket.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, CancellationToken.None);
             }
 
-            await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Sala cerrada", CancellationToken.None);
+            await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Conexion cerrada", CancellationToken.None);
         }
         catch (Exception ex) when (ex is WebSocketException or InvalidOperationException)
         {
