@@ -151,13 +151,7 @@ public sealed class ChatState(IReadOnlyList<Account> accounts)
             _sessions.Remove(session.Token);
             foreach (var room in _rooms)
             {
-                room.Members.Remove(session);
-                room.Voice.Remove(session);
-                LeaveRoom(room, session, () =>
-                {
-                    room.Pollers.Remove(session);
-                    CloseSockets(room, connection => connection.Session == session);
-                });
+                LeaveRoom(room, session, () => RemoveSessions(room, item => item == session));
             }
 
             return new { success = true, message = "Sesion cerrada." };
@@ -278,19 +272,7 @@ public sealed class ChatState(IReadOnlyList<Account> accounts)
 
             var target = request.TargetCharacter!.Trim();
             room.KickedUntil[target] = DateTime.UtcNow + KickDuration;
-            bool IsTarget(Session session) => string.Equals(session.Character, target, StringComparison.OrdinalIgnoreCase);
-            room.Members.RemoveWhere(IsTarget);
-            foreach (var session in room.Voice.Keys.Where(IsTarget).ToList())
-            {
-                room.Voice.Remove(session);
-            }
-
-            foreach (var session in room.Pollers.Keys.Where(IsTarget).ToList())
-            {
-                room.Pollers.Remove(session);
-            }
-
-            CloseSockets(room, connection => IsTarget(connection.Session));
+            RemoveSessions(room, session => string.Equals(session.Character, target, StringComparison.OrdinalIgnoreCase));
             AddMessage(room, "system", null, target + " fue expulsado de la sala.");
             BroadcastPresence(room);
             return new { success = true, message = target + " fue expulsado de " + room.Name + " por " + KickDuration.TotalMinutes + " minutos." };
@@ -500,38 +482,9 @@ public sealed class ChatState(IReadOnlyList<Account> accounts)
     }
 
     /// <summary>
-    /// A join by id or numeric id: refused while kicked or with a wrong password; otherwise the
-    /// session becomes a member.
+    /// A session with a character, and the room named by id or numeric id.
     /// </summary>
-    private object? CheckEntry(ChatRequest request, out Session session, out Room room)
-    {
-        room = null!;
-        if (CheckSession(request.Token, true, out session) is { } failure)
-        {
-            return failure;
-        }
-
-        if (FindRoom(request.RoomId) is not { } found)
-        {
-            return Fail("Sala no encontrada.");
-        }
-
-        if (found.KickedUntil.TryGetValue(session.Character!, out var until) && until > DateTime.UtcNow)
-        {
-            return Fail("Fuiste expulsado de esta sala. Intenta mas tarde.");
-        }
-
-        if (found.Password.Length > 0 && found.Password != request.Password)
-        {
-            return Fail("Clave incorrecta.");
-        }
-
-        room = found;
-        room.Members.Add(session);
-        return null;
-    }
-
-    private object? CheckMember(string? token, string? roomId, out Session session, out Room room)
+    private object? CheckRoom(string? token, string? roomId, out Session session, out Room room)
     {
         room = null!;
         if (CheckSession(token, true, out session) is { } failure)
@@ -544,13 +497,43 @@ public sealed class ChatState(IReadOnlyList<Account> accounts)
             return Fail("Sala no encontrada.");
         }
 
-        if (!found.Members.Contains(session))
-        {
-            return Fail("Ya no tienes acceso a esta sala.");
-        }
-
         room = found;
         return null;
+    }
+
+    /// <summary>
+    /// A join: refused while kicked or with a wrong password; otherwise the session becomes a
+    /// member.
+    /// </summary>
+    private object? CheckEntry(ChatRequest request, out Session session, out Room room)
+    {
+        if (CheckRoom(request.Token, request.RoomId, out session, out room) is { } failure)
+        {
+            return failure;
+        }
+
+        if (room.KickedUntil.TryGetValue(session.Character!, out var until) && until > DateTime.UtcNow)
+        {
+            return Fail("Fuiste expulsado de esta sala. Intenta mas tarde.");
+        }
+
+        if (room.Password.Length > 0 && room.Password != request.Password)
+        {
+            return Fail("Clave incorrecta.");
+        }
+
+        room.Members.Add(session);
+        return null;
+    }
+
+    private object? CheckMember(string? token, string? roomId, out Session session, out Room room)
+    {
+        if (CheckRoom(token, roomId, out session, out room) is { } failure)
+        {
+            return failure;
+        }
+
+        return room.Members.Contains(session) ? null : Fail("Ya no tienes acceso a esta sala.");
     }
 
     /// <summary>
@@ -558,18 +541,12 @@ public sealed class ChatState(IReadOnlyList<Account> accounts)
     /// </summary>
     private object? CheckModerator(ChatRequest request, bool needsTarget, out Room room)
     {
-        room = null!;
-        if (CheckSession(request.Token, true, out var session) is { } failure)
+        if (CheckRoom(request.Token, request.RoomId, out var session, out room) is { } failure)
         {
             return failure;
         }
 
-        if (FindRoom(request.RoomId) is not { } found)
-        {
-            return Fail("Sala no encontrada.");
-        }
-
-        if (!session.Account.IsAdmin && !IsOwner(found, session))
+        if (!session.Account.IsAdmin && !IsOwner(room, session))
         {
             return Fail("Solo el dueno de la sala o un admin puede moderarla.");
         }
@@ -579,7 +556,6 @@ public sealed class ChatState(IReadOnlyList<Account> accounts)
             return Fail("Indica el personaje.");
         }
 
-        room = found;
         return null;
     }
 
@@ -647,6 +623,21 @@ public sealed class ChatState(IReadOnlyList<Account> accounts)
             AddMessage(room, "system", null, session.Character + " salio de la sala.");
             BroadcastPresence(room);
         }
+    }
+
+    /// <summary>
+    /// Takes sessions out of the room: membership, voice, polling and sockets.
+    /// </summary>
+    private static void RemoveSessions(Room room, Func<Session, bool> which)
+    {
+        room.Members.RemoveWhere(session => which(session));
+        foreach (var session in room.Voice.Keys.Concat(room.Pollers.Keys).Where(which).ToList())
+        {
+            room.Voice.Remove(session);
+            room.Pollers.Remove(session);
+        }
+
+        CloseSockets(room, connection => which(connection.Session));
     }
 
     private static void CloseSockets(Room room, Func<Connection, bool> which)
