@@ -222,10 +222,14 @@ namespace BrileVan.PriveRel
                     EnableRaisingEvents = true
                 };
 
-                // Exited clears the field, so the next click starts a new process.
-                _chatProcess.Exited += (_, _) =>
+                // Exited clears the field, so the next click starts a new process. A late event from an
+                // older process leaves a newer one in place.
+                _chatProcess.Exited += (exitedProcess, _) =>
                 {
-                    _chatProcess = null;
+                    if (ReferenceEquals(_chatProcess, exitedProcess))
+                    {
+                        _chatProcess = null;
+                    }
                 };
 
                 _chatProcess.Start();
@@ -639,6 +643,7 @@ namespace BrileVan.PriveRel
             if (_isClosing)
             {
                 _sessions.Remove(session);
+                session.Process.Dispose();
                 ReindexSessions();
                 return;
             }
@@ -646,6 +651,7 @@ namespace BrileVan.PriveRel
             _uiTemporarilyHidDockedWindows = false;
             var wasActive = session.IsActive;
             _sessions.Remove(session);
+            session.Process.Dispose();
 
             if (wasActive)
             {
@@ -1005,9 +1011,11 @@ namespace BrileVan.PriveRel
                 : System.Windows.Forms.Screen.PrimaryScreen!.WorkingArea;
 
             // The size is clamped to the screen's working area minus 40 first. The Max with
-            // MinWidth/MinHeight then wins, even on a screen smaller than 960x600.
-            desiredWidth = Math.Min(desiredWidth, workingArea.Width - 40);
-            desiredHeight = Math.Min(desiredHeight, workingArea.Height - 40);
+            // MinWidth/MinHeight then wins, even on a screen smaller than 960x600. The working area
+            // is in pixels, and the window's size in device-independent units.
+            var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
+            desiredWidth = Math.Min(desiredWidth, (int)(workingArea.Width / dpi.DpiScaleX) - 40);
+            desiredHeight = Math.Min(desiredHeight, (int)(workingArea.Height / dpi.DpiScaleY) - 40);
 
             Width = Math.Max(MinWidth, desiredWidth);
             Height = Math.Max(MinHeight, desiredHeight);
@@ -1023,9 +1031,11 @@ namespace BrileVan.PriveRel
             var workArea = screen.WorkingArea;
 
             // Example: a working area of 1920x1040 and a window of 1263x780 give Left 328.5 and
-            // Top 130.
-            Left = workArea.Left + ((workArea.Width - Width) / 2d);
-            Top = workArea.Top + ((workArea.Height - Height) / 2d);
+            // Top 130, at 100% scaling. The pixels of the working area become device-independent
+            // units first.
+            var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
+            Left = (workArea.Left / dpi.DpiScaleX) + (((workArea.Width / dpi.DpiScaleX) - Width) / 2d);
+            Top = (workArea.Top / dpi.DpiScaleY) + (((workArea.Height / dpi.DpiScaleY) - Height) / 2d);
 
             if (!_initialCenterApplied)
             {
@@ -1242,12 +1252,15 @@ namespace BrileVan.PriveRel
             var virtualKey = KeyInterop.VirtualKeyFromKey(e.Key == Key.System ? e.SystemKey : e.Key);
             FocusWindow(target);
             // The message goes to both the input child and the top-level window, because it is not
-            // known which one reads it.
+            // known which one reads it. A client with no child gets it once.
             Win32.PostMessage(target, Win32.WmSetFocus, IntPtr.Zero, IntPtr.Zero);
             var message = e.Key == Key.System ? Win32.WmSysKeyDown : Win32.WmKeyDown;
             var lParam = BuildKeyLParam(virtualKey, isKeyUp: false);
             Win32.PostMessage(target, message, new IntPtr(virtualKey), lParam);
-            Win32.PostMessage(session.WindowHandle, message, new IntPtr(virtualKey), lParam);
+            if (target != session.WindowHandle)
+            {
+                Win32.PostMessage(session.WindowHandle, message, new IntPtr(virtualKey), lParam);
+            }
 
             // Enter, Backspace and Tab get an explicit WM_CHAR (13, 8, 9) here. Other characters
             // reach the client through OnTextInput.
@@ -1288,7 +1301,10 @@ namespace BrileVan.PriveRel
             var message = isSysKey ? Win32.WmSysKeyUp : Win32.WmKeyUp;
             var lParam = BuildKeyLParam(virtualKey, isKeyUp: true);
             Win32.PostMessage(target, message, new IntPtr(virtualKey), lParam);
-            Win32.PostMessage(session.WindowHandle, message, new IntPtr(virtualKey), lParam);
+            if (target != session.WindowHandle)
+            {
+                Win32.PostMessage(session.WindowHandle, message, new IntPtr(virtualKey), lParam);
+            }
             e.Handled = true;
         }
 
@@ -1311,7 +1327,10 @@ namespace BrileVan.PriveRel
             foreach (var c in e.Text)
             {
                 Win32.PostMessage(target, Win32.WmChar, new IntPtr(c), new IntPtr(1));
-                Win32.PostMessage(session.WindowHandle, Win32.WmChar, new IntPtr(c), new IntPtr(1));
+                if (target != session.WindowHandle)
+                {
+                    Win32.PostMessage(session.WindowHandle, Win32.WmChar, new IntPtr(c), new IntPtr(1));
+                }
             }
 
             e.Handled = true;
