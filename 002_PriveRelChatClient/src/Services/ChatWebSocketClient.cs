@@ -38,7 +38,8 @@ namespace PriveRel.ChatClient.Services
             await _socket.ConnectAsync(new Uri(webSocketUrl), _cancellationTokenSource.Token).ConfigureAwait(false);
             // Fire-and-forget: errors from the loop surface only through ConnectionClosed, never
             // through this task.
-            _ = Task.Run(() => ReceiveLoopAsync(_cancellationTokenSource.Token));
+            var token = _cancellationTokenSource.Token;
+            _ = Task.Run(() => ReceiveLoopAsync(token));
         }
 
         public async Task SendChatAsync(string message)

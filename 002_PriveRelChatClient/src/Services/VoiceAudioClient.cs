@@ -104,7 +104,8 @@ namespace PriveRel.ChatClient.Services
             _waveIn.StartRecording();
 
             _receiveCancellationTokenSource = new CancellationTokenSource();
-            _ = Task.Run(() => ReceiveLoopAsync(_receiveCancellationTokenSource.Token));
+            var token = _receiveCancellationTokenSource.Token;
+            _ = Task.Run(() => ReceiveLoopAsync(token));
         }
 
         /// <summary>
