@@ -62,6 +62,8 @@ namespace PriveRel.ChatClient
         /// the reconnect tick do nothing while it is set.
         /// </summary>
         private bool _suppressReconnect;
+        private bool _isCloseCleanupStarted;
+        private bool _isCloseCleanupDone;
         private List<VoiceRoomItem> _voiceRoomsCache;
 
         public MainWindow()
@@ -130,8 +132,8 @@ namespace PriveRel.ChatClient
 
                 SetView(ClientView.Login);
                 SetStatus("Cliente listo. Ingresa con tu cuenta.");
-                await RefreshRoomsSafeAsync().ConfigureAwait(false);
-                await RefreshVoiceRoomsSafeAsync().ConfigureAwait(false);
+                await RefreshRoomsSafeAsync();
+                await RefreshVoiceRoomsSafeAsync();
             }
             catch (Exception ex)
             {
@@ -144,6 +146,20 @@ namespace PriveRel.ChatClient
 
         private async void OnClosing(object sender, CancelEventArgs e)
         {
+            // The first close is cancelled until the cleanup below has run, and the window then
+            // closes again. Closes asked for meanwhile are cancelled too.
+            if (_isCloseCleanupDone)
+            {
+                return;
+            }
+
+            e.Cancel = true;
+            if (_isCloseCleanupStarted)
+            {
+                return;
+            }
+
+            _isCloseCleanupStarted = true;
             // Reconnects are blocked first, so the socket closing during shutdown does not start
             // the fallback. Voice and room are left before logout because both need the token.
             _suppressReconnect = true;
@@ -182,6 +198,8 @@ namespace PriveRel.ChatClient
 
             _apiClient?.Dispose();
             _apiClient = null;
+            _isCloseCleanupDone = true;
+            Dispatcher.BeginInvoke(new Action(Close));
         }
 
         private async void OnLoginClicked(object sender, RoutedEventArgs e)
@@ -754,17 +772,24 @@ namespace PriveRel.ChatClient
                 return;
             }
 
-            if (string.Equals(_currentTransport, "polling", StringComparison.OrdinalIgnoreCase))
+            try
             {
-                var response = await _apiClient.SendPollingMessageAsync(_sessionToken, _currentRoomId, text);
-                if (!response.success)
+                if (string.Equals(_currentTransport, "polling", StringComparison.OrdinalIgnoreCase))
                 {
-                    SetStatus(SimplifyStatusMessage(response.message, "No se pudo enviar el mensaje."));
+                    var response = await _apiClient.SendPollingMessageAsync(_sessionToken, _currentRoomId, text);
+                    if (response == null || !response.success)
+                    {
+                        SetStatus(SimplifyStatusMessage(response?.message, "No se pudo enviar el mensaje."));
+                    }
+                    return;
                 }
-                return;
-            }
 
-            await _webSocketClient.SendChatAsync(text);
+                await _webSocketClient.SendChatAsync(text);
+            }
+            catch (Exception ex)
+            {
+                SetStatus("No se pudo enviar el mensaje: " + DescribeClientError(ex));
+            }
         }
 
         private void OnSocketMessageReceived(Dictionary<string, object> payload)
@@ -925,6 +950,13 @@ namespace PriveRel.ChatClient
                         {
                             await Dispatcher.InvokeAsync(new Action(delegate
                             {
+                                // A reply that arrives after StopPolling belongs to the room that
+                                // was left, so it is dropped.
+                                if (token.IsCancellationRequested)
+                                {
+                                    return;
+                                }
+
                                 foreach (var message in response.messages ?? new List<Dictionary<string, object>>())
                                 {
                                     AddChatLine(message);
@@ -938,6 +970,11 @@ namespace PriveRel.ChatClient
                         {
                             await Dispatcher.InvokeAsync(new Action(delegate
                             {
+                                if (token.IsCancellationRequested)
+                                {
+                                    return;
+                                }
+
                                 if (IsSessionInvalidMessage(response.message))
                                 {
                                     HandleSessionExpiredAsync(response.message);
@@ -956,6 +993,11 @@ namespace PriveRel.ChatClient
                     {
                         await Dispatcher.InvokeAsync(new Action(delegate
                         {
+                            if (token.IsCancellationRequested)
+                            {
+                                return;
+                            }
+
                             ScheduleReconnect("Servidor no disponible. Reintentando... " + DescribeClientError(ex));
                         }));
                         // A thrown error ends this loop and starts the reconnect timer instead.
