@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
-using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -23,8 +22,6 @@ using MessageBox = System.Windows.MessageBox;
 using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using Panel = System.Windows.Forms.Panel;
-using SWM = System.Windows.Forms;
-using TextBox = System.Windows.Controls.TextBox;
 using Visibility = System.Windows.Visibility;
 
 namespace BrileVan.PriveRel
@@ -44,7 +41,6 @@ namespace BrileVan.PriveRel
 
         private PriveRelSettings? _settings;
         private bool _isClosing;
-        private bool _initialCenterApplied;
         private bool _isDraggingWindow;
         private int _pendingLaunches;
         private bool _uiTemporarilyHidDockedWindows;
@@ -1036,11 +1032,6 @@ namespace BrileVan.PriveRel
             var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
             Left = (workArea.Left / dpi.DpiScaleX) + (((workArea.Width / dpi.DpiScaleX) - Width) / 2d);
             Top = (workArea.Top / dpi.DpiScaleY) + (((workArea.Height / dpi.DpiScaleY) - Height) / 2d);
-
-            if (!_initialCenterApplied)
-            {
-                _initialCenterApplied = true;
-            }
         }
 
         /// <summary>
