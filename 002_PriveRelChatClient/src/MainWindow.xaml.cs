@@ -6,7 +6,6 @@ using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Security.Policy;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -1174,7 +1173,7 @@ namespace PriveRel.ChatClient
             CharacterView.Visibility = view == ClientView.Character ? Visibility.Visible : Visibility.Collapsed;
             ChatView.Visibility = view == ClientView.Chat ? Visibility.Visible : Visibility.Collapsed;
             LogoutButton.Visibility = view == ClientView.Chat ? Visibility.Visible : Visibility.Collapsed;
-            HeaderTitleTextBlock.Text = view == ClientView.Chat ? "CHAT GLOBAL" : "CHAT GLOBAL";
+            HeaderTitleTextBlock.Text = "CHAT GLOBAL";
         }
 
         private void UpdateHeaderForChat()
@@ -1266,20 +1265,17 @@ namespace PriveRel.ChatClient
             // default rather than the palette colour.
             ApplyNamedPalette();
 
-            var titleFontColor = _designSettings.window?.title_font_color;
-            if (TryParseColor(titleFontColor, out var titleColor))
+            if (TryParseColor(_designSettings.window?.title_font_color, out var titleColor))
             {
                 HeaderTitleTextBlock.Foreground = new SolidColorBrush(titleColor);
             }
 
-            var subtitleFontColor = _designSettings.window?.subtitle_font_color;
-            if (TryParseColor(subtitleFontColor, out var subtitleColor))
+            if (TryParseColor(_designSettings.window?.subtitle_font_color, out var subtitleColor))
             {
                 HeaderCharacterTextBlock.Foreground = new SolidColorBrush(subtitleColor);
             }
 
-            var statusFontColor = _designSettings.window?.status_font_color;
-            if (TryParseColor(statusFontColor, out var statusColor))
+            if (TryParseColor(_designSettings.window?.status_font_color, out var statusColor))
             {
                 StatusTextBlock.Foreground = new SolidColorBrush(statusColor);
             }
